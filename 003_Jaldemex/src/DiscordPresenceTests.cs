@@ -73,7 +73,7 @@ static class DiscordPresenceTests {
     await server.WaitForConnectionAsync(ct.Token);
     using var peer=new DiscordPresenceRpc(server);
     var hello=await peer.Read(ct.Token);Ok(hello.opcode==0,"IPC handshake opcode");
-    using(var doc=JsonDocument.Parse(hello.body))Ok(doc.RootElement.GetProperty("client_id").GetString()=="YOUR_DISCORD_APP_ID"&&doc.RootElement.GetProperty("v").GetInt32()==1,"Public app ID handshake");
+    using(var doc=JsonDocument.Parse(hello.body))Ok(doc.RootElement.GetProperty("client_id").GetString()=="YOUR_DISCORD_APPLICATION_ID"&&doc.RootElement.GetProperty("v").GetInt32()==1,"Public app ID handshake");
     await peer.Write(3,Encoding.UTF8.GetBytes("ping"),ct.Token);
     var pong=await peer.Read(ct.Token);Ok(pong.opcode==4&&Encoding.UTF8.GetString(pong.body)=="ping","Handshake ping");
     // READY follows the ping exchange and must arrive before the client sends any command.

@@ -27,8 +27,8 @@ internal static class InstallerEngine
 
     internal static bool IsRunning(string root)
     {
-        var executable = Path.Combine(root, "GARLEVAN MU.exe");
-        foreach (var process in Process.GetProcessesByName("GARLEVAN MU"))
+        var executable = Path.Combine(root, LauncherUpdates.Exe);
+        foreach (var process in Process.GetProcessesByName(LauncherEdition.ProcessName))
             using (process) if (process.Id != Environment.ProcessId && string.Equals(InstallationUseGuard.ReadImagePath(process.Id), executable, StringComparison.OrdinalIgnoreCase)) return true;
         return false;
     }
@@ -46,7 +46,7 @@ internal static class InstallerEngine
         if (release.Version != LauncherEdition.Version) throw new IOException("Pacote incompleto.");
         foreach (var file in release.Files)
         {
-            var path = LauncherUpdates.Target(source, file.Path, Path.Combine(source, "GARLEVAN MU.exe"));
+            var path = LauncherUpdates.Target(source, file.Path, Path.Combine(source, LauncherUpdates.Exe));
             if (new FileInfo(path).Length != file.Size || Hash(path) != file.Sha256) throw new IOException("Pacote inválido. Baixe novamente.");
         }
         var oldManifest = Path.Combine(root, ".garlevan-updates/installed.json");
@@ -93,7 +93,7 @@ internal static class InstallerEngine
             foreach (var file in release.Files)
             {
                 ct.ThrowIfCancellationRequested();
-                var target = LauncherUpdates.Target(root, file.Path, Path.Combine(root, "GARLEVAN MU.exe"));
+                var target = LauncherUpdates.Target(root, file.Path, Path.Combine(root, LauncherUpdates.Exe));
                 // The change is recorded and any existing file backed up before the target is
                 // replaced. This lets the catch block undo it even if the copy fails partway.
                 Change(target, file.Sha256);
@@ -132,12 +132,12 @@ internal static class InstallerEngine
                 {
                     Directory.CreateDirectory(folder);
                     var link = Path.Combine(folder, "IXTERIO.lnk");
-                    // An existing shortcut is replaced only if it points to a file named "GARLEVAN
+                    // An existing shortcut is replaced only if it points to a file named "NEW GAMES
                     // MU.exe". Shortcuts to anything else are kept and not counted.
-                    if (!File.Exists(link) || string.Equals(Path.GetFileName(ShortcutTarget(link)), "GARLEVAN MU.exe", StringComparison.OrdinalIgnoreCase))
+                    if (!File.Exists(link) || string.Equals(Path.GetFileName(ShortcutTarget(link)), LauncherUpdates.Exe, StringComparison.OrdinalIgnoreCase))
                     {
                         var temp = Path.Combine(folder, "IXTERIO.setup-" + Path.GetFileName(tx) + ".lnk");
-                        CreateShortcut(temp, Path.Combine(root, "GARLEVAN MU.exe"), root);
+                        CreateShortcut(temp, Path.Combine(root, LauncherUpdates.Exe), root);
                         // The hash of the new shortcut is recorded so rollback recognises it as
                         // ours.
                         Change(link, Hash(temp));
@@ -149,7 +149,7 @@ internal static class InstallerEngine
             // The receipt marks the transaction complete. The transaction folder is kept and
             // returned as Backup.
             File.WriteAllText(Path.Combine(tx, "receipt.json"), JsonSerializer.Serialize(new { completed = true, version = release.Version, root, files = release.Files.Select(f => f.Path), shortcuts = shorts }, HubFiles.Json));
-            return new(Path.Combine(root, "GARLEVAN MU.exe"), tx, shorts);
+            return new(Path.Combine(root, LauncherUpdates.Exe), tx, shorts);
         }
         catch
         {

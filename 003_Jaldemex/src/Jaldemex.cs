@@ -386,7 +386,7 @@ internal sealed class DiscordPresenceRpc : IDisposable
         finally { writer.Release(); }
     }
 
-    internal async Task<(int Op, byte[] Payload)> Read(CancellationToken ct)
+    internal async Task<(int opcode, byte[] body)> Read(CancellationToken ct)
     {
         byte[] header = new byte[8];
         await stream.ReadExactlyAsync(header, ct);

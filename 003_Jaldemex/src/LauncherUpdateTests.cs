@@ -15,7 +15,7 @@ internal static class LauncherUpdateTests
         using RSA rsa = RSA.Create(2048); string key = rsa.ExportSubjectPublicKeyInfoPem();
         byte[] old = "old-launcher"u8.ToArray(), next = "new-launcher"u8.ToArray(), art = "new-art"u8.ToArray();
         List<LauncherFile> files = [new("NEW GAMES MU.exe", next.LongLength, LauncherUpdates.Hash(next)), new("Animations/ixterio-action.mp4", art.LongLength, LauncherUpdates.Hash(art))];
-        LauncherRelease release = new(1, "newgames-mu-launcher", "1.2.1", 1_002_001L, files);
+        LauncherRelease release = new(1, "garlevan-mu-launcher", "1.2.1", 1_002_001L, files);
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(release, LauncherUpdates.Json);
         byte[] sig = rsa.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss);
         Check(LauncherUpdates.Verify(bytes, sig, key).Version == "1.2.1", "Signed release not accepted", ref checks);
@@ -40,15 +40,15 @@ internal static class LauncherUpdateTests
         bool failed = false;
         // The callback throws at step 2 to break the install partway through. Only IOException
         // counts as the expected failure.
-        try { await LauncherUpdates.Install(plan, release, stage, bytes, sig, progress: n => { if (n == 2) throw new IOException("Injected installation failure"); }, publicKeyPem: key); }
+        try { await LauncherUpdates.Install(plan, release, stage, bytes, sig, afterWrite: n => { if (n == 2) throw new IOException("Injected installation failure"); }, testKey: key); }
         catch (IOException) { failed = true; }
         Check(failed && File.ReadAllBytes(exe).SequenceEqual(old), "Rollback did not restore launcher", ref checks);
         Check(!File.Exists(Path.Combine(root, files[1].Path)), "Rollback left newly created artwork", ref checks);
         // A fresh Id keeps the retry a separate transaction from the rolled-back one.
         plan = plan with { Id = Guid.NewGuid().ToString("N") };
-        await LauncherUpdates.Install(plan, release, stage, bytes, sig, publicKeyPem: key);
+        await LauncherUpdates.Install(plan, release, stage, bytes, sig, testKey: key);
         Check(File.ReadAllBytes(exe).SequenceEqual(next) && File.ReadAllBytes(Path.Combine(root, files[1].Path)).SequenceEqual(art), "Committed package mismatch", ref checks);
-        Check(!File.Exists(Path.Combine(root, ".newgames-updates/active.json")), "Active transaction left after commit", ref checks);
+        Check(!File.Exists(Path.Combine(root, ".garlevan-updates/active.json")), "Active transaction left after commit", ref checks);
         // Recovery after a clean commit must leave the new version in place.
         await LauncherUpdates.Recover(root, exe, key);
         Check(File.ReadAllBytes(exe).SequenceEqual(next), "Repeated recovery changed committed version", ref checks);

@@ -42,14 +42,14 @@ internal static class SelfTests {
                 Check(area.Contains(bounds) && bounds.Width > 0 && bounds.Height > 0, "Janela contida na área útil do monitor");
             }
             // Commands must route to the real destinations of each game.
-            Check(HubWindow.AllowedPokemon("https://monsterquest.example/"), "Pokemerald permitido");
+            Check(HubWindow.AllowedPokemon("https://monsters.example/"), "Pokemerald permitido");
             (string key, string kind, string url)[] gameLinks = [
-                ("ixterio", "register", "https://ixterio.com.br/registration/"),
-                ("titan", "register", "https://ixterio.com.br/mobile/?auth=register"),
-                ("pokemon", "register", "https://monsterquest.example/"),
-                ("ixterio", "shop", "https://ixterio.com.br/donate/"),
-                ("titan", "shop", "https://ixterio.com.br/mobile/donate/"),
-                ("pokemon", "shop", "https://monsterquest.example/"),
+                ("ixterio", "register", "https://portal.example/registration/"),
+                ("titan", "register", "https://portal.example/mobile/?auth=register"),
+                ("pokemon", "register", "https://monsters.example/"),
+                ("ixterio", "shop", "https://portal.example/donate/"),
+                ("titan", "shop", "https://portal.example/mobile/donate/"),
+                ("pokemon", "shop", "https://monsters.example/"),
             ];
             // Destinations are compared as exact strings, so a missing trailing slash or different
             // query fails.
@@ -58,8 +58,8 @@ internal static class SelfTests {
             // Each link differs from the allowed page by one thing: scheme, host suffix, user
             // info, file scheme, or port.
             string[] links = [
-                "http://monsterquest.example/", "https://monsterquest.example.evil.test/", "https://user@monsterquest.example/",
-                "file:///c:/secret", "https://monsterquest.example:8443/",
+                "http://monsters.example/", "https://monsters.example.evil.test/", "https://user@monsters.example/",
+                "file:///c:/secret", "https://monsters.example:8443/",
             ];
             foreach (string link in links) Check(!HubWindow.AllowedPokemon(link), "Navegação restrita");
             Check(InstallationUseGuard.BlocksUpdate(root, new(false, Path.Combine(root, "Main.exe"), false)), "Jogo correto bloqueia atualização");
