@@ -14,10 +14,6 @@ namespace Jaldemex;
 /// </summary>
 internal sealed class HubWindow : Form
 {
-    /// <summary>
-    /// The IXTERIO client's signed release, beside the launcher's own feed.
-    /// </summary>
-    internal const string IxteRioRelease = "https://updates.example/ixterio/stable/manifest.json";
     readonly WebView2 view = new() { Dock = DockStyle.Fill };
     readonly HubPreferences preferences = HubFiles.Load();
     Uri? page;
@@ -110,7 +106,7 @@ internal sealed class HubWindow : Form
         busy = phase; progress = null; SendState();
         try
         {
-            using var updater = new ClientUpdater(new Uri(IxteRioRelease), HubFiles.Resource("ixterio.pem"), preferences.IxteRioRoot)
+            using var updater = new ClientUpdater(new Uri(LauncherUpdates.IxteRioRelease), HubFiles.Resource("ixterio.pem"), preferences.IxteRioRoot)
             { RequireInstalledRelease = InUse(preferences.IxteRioRoot) };
             return await updater.RunAsync(new Progress<UpdateProgress>(p => { progress = p; SendState(); }), repair, CancellationToken.None);
         }

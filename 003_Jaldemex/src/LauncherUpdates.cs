@@ -12,6 +12,10 @@ namespace Jaldemex;
 /// </summary>
 internal static class LauncherUpdates{internal const string Product="garlevan-mu-launcher";internal const string Feed="https://updates.example/launcher/garlevan-mu/stable/manifest.json";internal const string Exe="NEW GAMES MU.exe";internal static readonly JsonSerializerOptions Json=new(){PropertyNamingPolicy=JsonNamingPolicy.CamelCase,PropertyNameCaseInsensitive=true};private static readonly HashSet<string> Allowed=new(StringComparer.Ordinal){Exe,"Animations/ixterio-action.mp4","Animations/titan-action.mp4","Animations/ixterio-FullHD.gif","Animations/titan-FullHD.gif"};internal static string Hash(byte[] bytes)=>Convert.ToHexStringLower(SHA256.HashData(bytes));static async Task<string> FileHash(string path,CancellationToken ct=default){await using var f=File.OpenRead(path);var b=await SHA256.HashDataAsync(f,ct).ConfigureAwait(false);return Convert.ToHexStringLower(b);}
 /// <summary>
+/// The IXTERIO client's signed release, which the hub installs, updates and repairs through ClientUpdater.
+/// </summary>
+internal const string IxteRioRelease="https://updates.example/ixterio/stable/manifest.json";
+/// <summary>
 /// Walks from the path up to the drive root and rejects any existing part that is a reparse point,
 /// such as a symlink or junction. Parts that do not exist yet are skipped, so callers check again
 /// just before each write.
