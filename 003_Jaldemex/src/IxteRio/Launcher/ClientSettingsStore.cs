@@ -50,7 +50,7 @@ internal sealed class ClientSettingsStore(string root, string backups, INativeCl
     internal void Save(ClientSettingsSnapshot snapshot, ClientVideoSettings settings)
     {
         if (running()) throw new IOException("Feche o IXTERIO antes de alterar as configurações.");
-        var language = LauncherLanguages.Require(LauncherLanguages.Supported.ElementAtOrDefault(settings.Language)?.Code ?? "");
+        var language = LauncherLanguages.Supported.ElementAtOrDefault(settings.Language) ?? throw new InvalidDataException("This language is not available in the installed game.");
         if (language.Code == "Eng" && !EnglishLocaleFiles.All(f => localeReady(Path.Combine(root, f))))
             throw new InvalidDataException("This language is not available in the installed game.");
         string backup = Path.Combine(backups, DateTime.UtcNow.ToString("yyyyMMddHHmmssfff"));
@@ -70,7 +70,7 @@ internal sealed class ClientSettingsStore(string root, string backups, INativeCl
         mutes[0] = !settings.MusicOn;
         try
         {
-            Replace(Options, Encoding.ASCII.GetBytes(string.Concat(lines.Select(l => l.Key is null ? l.Value + "\r\n" : l.Key + ":" + l.Value + "\r\n"))));
+            Replace(Options, Encoding.Latin1.GetBytes(string.Concat(lines.Select(l => l.Key is null ? l.Value + "\r\n" : l.Key + ":" + l.Value + "\r\n"))));
             Replace(Sound, Encoding.UTF8.GetBytes(audio.ToJsonString()));
             registry.Write(settings);
         }
@@ -86,7 +86,7 @@ internal sealed class ClientSettingsStore(string root, string backups, INativeCl
     /// Each line as key and value; a line without ':' keeps a null key and its whole text.
     /// </summary>
     static List<(string? Key, string Value)> Lines(byte[]? options) =>
-        options is null ? [] : Encoding.ASCII.GetString(options).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)
+        options is null ? [] : Encoding.Latin1.GetString(options).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0)
             .Select(l => l.IndexOf(':') is var at and > 0 ? ((string?)l[..at], l[(at + 1)..]) : (null, l)).ToList();
 
     static void Replace(string path, byte[] bytes)
