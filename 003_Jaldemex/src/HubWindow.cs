@@ -18,7 +18,6 @@ internal sealed class HubWindow : Form
     readonly HubPreferences preferences = HubFiles.Load();
     Uri? page;
     string? busy;
-    UpdateProgress? progress;
     internal bool ReadyForLifecycleTest { get; private set; }
 
     internal HubWindow()
@@ -103,12 +102,12 @@ internal sealed class HubWindow : Form
     /// </summary>
     async Task<UpdateResult?> Run(string phase, bool repair)
     {
-        busy = phase; progress = null; SendState();
+        busy = phase; SendState();
         try
         {
             using var updater = new ClientUpdater(new Uri(LauncherUpdates.IxteRioRelease), HubFiles.Resource("ixterio.pem"), preferences.IxteRioRoot)
             { RequireInstalledRelease = InUse(preferences.IxteRioRoot) };
-            return await updater.RunAsync(new Progress<UpdateProgress>(p => { progress = p; SendState(); }), repair, CancellationToken.None);
+            return await updater.RunAsync(new Progress<UpdateProgress>(p => Post(new { type = "progress", progress = p })), repair, CancellationToken.None);
         }
         catch (UpdateException error)
         {
@@ -117,7 +116,7 @@ internal sealed class HubWindow : Form
             Post(new { type = "notice", text = network ? "Falha de conexão. Tente novamente." : error.Message });
             return null;
         }
-        finally { busy = null; progress = null; }
+        finally { busy = null; }
     }
 
     static bool Installed(string root) => File.Exists(Path.Combine(root, ".ixterio-updater", "state.json"));
@@ -185,7 +184,7 @@ internal sealed class HubWindow : Form
                     ixterio = new
                     {
                         installed = version is not null, version = version ?? "", instances, maximum = GameInstances.MaximumFor("ixterio"),
-                        phase = busy ?? (version is null ? "absent" : "ready"), progress, settings = preferences.IxteRioVideo
+                        phase = busy ?? (version is null ? "absent" : "ready"), settings = preferences.IxteRioVideo
                     },
                     titan = new { installed = false, version = "", instances = 0, maximum = GameInstances.MaximumFor("titan"), phase = "soon", settings = preferences.TitanVideo }
                 }

@@ -232,6 +232,7 @@ if (host) host.addEventListener('message', event => {
     if (state.reducedMotion) opening.finish();
     send({ type: 'hydrated' });
   }
+  else if (message.type === 'progress') { state.games.ixterio.progress = message.progress; renderStatus(); }
   else if (message.type === 'notice') notice(message.text);
   else if (message.type === 'visibility') opening.active = message.active;
 });
