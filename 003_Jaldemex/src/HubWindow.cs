@@ -121,19 +121,13 @@ internal sealed class HubWindow : Form
 
     static bool Installed(string root) => File.Exists(Path.Combine(root, ".ixterio-updater", "state.json"));
 
-    static bool InUse(string root)
+    static bool InUse(string root) => GameInstances.NativeProcesses().Any(process =>
     {
-        foreach (var name in new[] { "main", "StartGame" })
-            foreach (var process in Process.GetProcessesByName(name))
-                using (process)
-                {
-                    bool exited;
-                    try { exited = process.HasExited; } catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception) { exited = false; }
-                    string? image = exited ? null : InstallationUseGuard.ReadImagePath(process.Id);
-                    if (InstallationUseGuard.BlocksUpdate(root, new(exited, image, image is null))) return true;
-                }
-        return false;
-    }
+        bool exited;
+        try { exited = process.HasExited(); } catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception) { exited = false; }
+        string? image = exited ? null : process.ReadImagePath();
+        return InstallationUseGuard.BlocksUpdate(root, new(exited, image, image is null));
+    });
 
     void Settings(string game, JsonElement values)
     {
@@ -142,7 +136,7 @@ internal sealed class HubWindow : Form
             string root = preferences.IxteRioRoot;
             var settings = values.Deserialize<ClientVideoSettings>(HubFiles.Json)!;
             bool running = GameInstances.Count(root, "ixterio") > 0;
-            var store = new ClientSettingsStore(root, Path.Combine(HubFiles.Base, "SettingsBackups"), new NativeClientRegistry(), () => GameInstances.Count(root, "ixterio") > 0);
+            var store = new ClientSettingsStore(root, Path.Combine(HubFiles.Base, "SettingsBackups"), new NativeClientRegistry(), () => running);
             if (!LauncherLanguages.ApplyWhenClosed(Installed(root), running, () => store.Save(store.Load(true), settings)))
             { Post(new { type = "notice", text = running ? "Feche o jogo para alterar as configurações." : "Instale o jogo para alterar as configurações." }); return; }
             preferences.IxteRioVideo = settings; preferences.IxteRioConfigured = true;
@@ -163,8 +157,8 @@ internal sealed class HubWindow : Form
     {
         string root = preferences.IxteRioRoot;
         string? version = null;
-        try { if (Installed(root)) version = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(root, ".ixterio-updater", "state.json"))).RootElement.GetProperty("version").GetString(); }
-        catch (Exception error) when (error is IOException or JsonException or KeyNotFoundException) { }
+        try { if (Installed(root)) version = Wire.Read<InstalledState>(File.ReadAllBytes(Path.Combine(root, ".ixterio-updater", "state.json"))).Version; }
+        catch (Exception error) when (error is IOException or JsonException) { }
         int instances = 0;
         try { instances = GameInstances.Count(root, "ixterio"); } catch (Exception error) { HubFiles.Log(error); }
         Post(new

@@ -83,7 +83,7 @@ static class GameInstances {
   }
   return(client,starter);
  }
- static IEnumerable<GameProcessProbe> NativeProcesses()
+ internal static IEnumerable<GameProcessProbe> NativeProcesses()
  {
   // Each Process is disposed when the enumeration moves on, so a probe's delegates may only be
   // called while its item is current.
