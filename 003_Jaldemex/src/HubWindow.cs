@@ -43,7 +43,7 @@ internal sealed class HubWindow : Form
             {
                 if (!Local(e.Source)) return;
                 try { await Handle(JsonDocument.Parse(e.WebMessageAsJson).RootElement); }
-                catch (Exception error) { HubFiles.Log(error); Post(new { type = "notice", text = error.Message }); }
+                catch (Exception error) { HubFiles.Log(error); Post(new { type = "notice", text = error.Message }); SendState(); }
             };
             core.Navigate(page.AbsoluteUri);
         };
@@ -107,7 +107,10 @@ internal sealed class HubWindow : Form
         {
             using var updater = new ClientUpdater(new Uri(LauncherUpdates.IxteRioRelease), HubFiles.Resource("ixterio.pem"), preferences.IxteRioRoot)
             { RequireInstalledRelease = InUse(preferences.IxteRioRoot) };
-            return await updater.RunAsync(new Progress<UpdateProgress>(p => Post(new { type = "progress", progress = p })), repair, CancellationToken.None);
+            var result = await updater.RunAsync(new Progress<UpdateProgress>(p => Post(new { type = "progress", progress = p })), repair, CancellationToken.None);
+            // Not ready: the updater armed its helper, which replaces the launcher once this process exits.
+            if (!result.Ready) BeginInvoke(new Action(Close));
+            return result;
         }
         catch (UpdateException error)
         {

@@ -47,13 +47,17 @@ const WORDS = {
   'Pronto': ['Ready', 'Listo', 'Готово'],
   'Falha de conexão. Tente novamente.': ['Connection failed. Try again.', 'Error de conexión. Inténtalo de nuevo.', 'Ошибка соединения. Попробуйте снова.'],
   'Feche o jogo para alterar as configurações.': ['Close the game to change the settings.', 'Cierra el juego para cambiar los ajustes.', 'Закройте игру, чтобы изменить настройки.'],
-  'Instale o jogo para alterar as configurações.': ['Install the game to change the settings.', 'Instala el juego para cambiar los ajustes.', 'Установите игру, чтобы изменить настройки.']
+  'Instale o jogo para alterar as configurações.': ['Install the game to change the settings.', 'Instala el juego para cambiar los ajustes.', 'Установите игру, чтобы изменить настройки.'],
+  'Limite de cinco jogos abertos. Feche um para abrir outro.': ['Limit of five open games. Close one to open another.', 'Límite de cinco juegos abiertos. Cierra uno para abrir otro.', 'Лимит: пять открытых игр. Закройте одну, чтобы открыть другую.'],
+  'Preparando atualização do launcher…': ['Preparing the launcher update…', 'Preparando la actualización del launcher…', 'Подготовка обновления лаунчера…'],
+  'Reiniciando o launcher…': ['Restarting the launcher…', 'Reiniciando el launcher…', 'Перезапуск лаунчера…']
 };
 const PHASES = {
   CheckingManifest: 'Consultando atualização…', CheckingUpdate: 'Verificando arquivos…', CheckingFiles: 'Verificando arquivos…',
   Downloading: 'Baixando…', DownloadingPackage: 'Baixando…', WaitingForServer: 'Aguardando servidor…', ExtractingPackage: 'Extraindo…',
   VerifyingPackage: 'Verificando arquivos…', Verifying: 'Verificando arquivos…', FinalVerification: 'Verificando arquivos…',
-  PreparingInstall: 'Instalando…', Installing: 'Instalando…', Ready: 'Pronto'
+  PreparingInstall: 'Instalando…', Installing: 'Instalando…', Ready: 'Pronto',
+  PreparingLauncherUpdate: 'Preparando atualização do launcher…', LauncherRestartRequired: 'Reiniciando o launcher…'
 };
 const RESOLUTIONS = ['640×480', '800×600', '1024×768', '1280×1024', '1600×1200', '1280×720', '1366×768', '1440×900', '1600×900', '1680×1050', '1920×1080', '2560×1440'];
 const SIZES = [[1280, 720], [1366, 768], [1600, 900], [1920, 1080]];
@@ -105,7 +109,7 @@ function renderStatus() {
   const label = working ? 'AGUARDE' : game.phase === 'absent' ? 'INSTALAR' : 'JOGAR';
   $('#primary-label').dataset.i18n = label;
   $('#primary-label').textContent = t(label);
-  $('#primary').disabled = working || game.phase === 'soon' || (game.phase === 'ready' && game.instances >= game.maximum);
+  $('#primary').disabled = working || game.phase === 'soon';
   $('#game-check').disabled = working || !game.installed;
   const progress = game.progress;
   $('#status').hidden = !working;
@@ -148,6 +152,8 @@ function field(label, control) {
 }
 function select(name, options, value) {
   const control = Object.assign(document.createElement('select'), { name });
+  // A saved value the list lacks stays selectable as its own option, so Save writes back what was read.
+  if (!options.some(([key]) => String(key) === String(value))) options = [...options, [value, String(value)]];
   control.append(...options.map(([key, text]) => Object.assign(document.createElement('option'), { value: key, textContent: text, selected: String(key) === String(value) })));
   return control;
 }
