@@ -60,9 +60,10 @@ public static class Publisher
         BootstrapPackage? package = null;
         if (chunkBytes is { } size)
         {
+            var inZip = files.Where(ClientUpdater.InBootstrap).ToList();
             using var buffer = new MemoryStream();
             using (var archive = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-                foreach (var file in files.Where(ClientUpdater.InBootstrap))
+                foreach (var file in inZip)
                     using (var entry = archive.CreateEntry(file.Path).Open())
                         entry.Write(File.ReadAllBytes(Path.Combine(client, file.Path)));
             var bytes = buffer.ToArray();
@@ -73,7 +74,6 @@ public static class Publisher
                 chunks.Add(new(offset, length, Paths.Hash(bytes.AsSpan(offset, length).ToArray())));
             }
             var stored = Store(site, bytes, "", "content");
-            var inZip = files.Where(ClientUpdater.InBootstrap).ToList();
             package = new("zip", bytes.Length, stored.Sha256, stored.Object, inZip.Sum(f => f.Size), inZip.Count, chunks);
         }
         var manifest = JsonSerializer.SerializeToUtf8Bytes(new ReleaseManifest(1, version, sequence, "StartGame.exe", helper!, files, package), Wire.Json);
