@@ -66,4 +66,17 @@ public class UpdaterRulesTests
         Assert.False(File.Exists(Path.Combine(root, "Data", "b.txt")));
         Assert.False(File.Exists(Path.Combine(root, ".ixterio-updater", "transaction.json")));
     }
+
+    [Fact]
+    public async Task Compact_install_copies_a_shared_hash_from_the_file_that_took_the_blob()
+    {
+        var root = Paths.Root(Signed.TempRoot());
+        byte[] shared = "shared"u8.ToArray();
+        ReleaseFile content = Signed.File("Data/a.bmd", shared), client = Signed.File("StartGame.exe", shared, "client");
+        var release = Signed.Release(1, content, client);
+        var bytes = Signed.Bytes(release);
+        Paths.AtomicWrite(ClientUpdater.Blob(root, content.Sha256), shared);
+        await Installer.Install(root, release, bytes, Signed.Sign(bytes), Signed.PublicPem, release.Files, CancellationToken.None, compact: true);
+        Assert.Equal(shared, File.ReadAllBytes(Path.Combine(root, "StartGame.exe")));
+    }
 }

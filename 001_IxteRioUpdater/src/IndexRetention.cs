@@ -152,6 +152,7 @@ internal static class IndexRetention
             catch (UpdateException) { }
             catch (IOException) { retryLater = true; }
             catch (JsonException) { }
+            catch (System.Security.Cryptography.CryptographicException) { }
         }
         // The newest older release is kept for rollback, and with no candidates this is 0, so
         // nothing is deleted. Example: current 7 with older 3, 5 and 6 keeps 6 and deletes 3 and

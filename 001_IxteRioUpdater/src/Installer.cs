@@ -135,10 +135,13 @@ internal static class Installer
                     await CompactFiles.LinkVerified(sibling, output, file, ct);
                 if (!linked)
                 {
-                    if (prepareFile != null) await prepareFile(file, ct);
+                    // A content file installed earlier took the blob of its hash, so a later file of
+                    // that hash copies from the installed file.
+                    var installed = reusable.GetValueOrDefault(file.Sha256);
+                    if (prepareFile != null && installed == null) await prepareFile(file, ct);
                     // Moving the blob is not an atomic check, so the moved file is re-measured and
                     // re-hashed before use.
-                    if (compact && (file.Kind == "content" || occurrences[file.Sha256] == 1))
+                    if (compact && installed == null && (file.Kind == "content" || occurrences[file.Sha256] == 1))
                     {
                         Paths.CheckAncestry(source);
                         File.Move(source, output, false);
@@ -156,7 +159,7 @@ internal static class Installer
                     // entry.
                     await using var output2 = new FileStream(output, FileMode.CreateNew, FileAccess.Write,
                         FileShare.None, 128 * 1024, FileOptions.Asynchronous);
-                    await CopyChecked(source, output2, file.Size, file.Sha256, ct);
+                    await CopyChecked(installed ?? source, output2, file.Size, file.Sha256, ct);
                     await output2.FlushAsync(ct);
                     output2.Flush(true);
                     }
