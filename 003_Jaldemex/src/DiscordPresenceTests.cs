@@ -87,6 +87,8 @@ static class DiscordPresenceTests {
     pingHandled.TrySetResult(true);
     var clear=await peer.Read(ct.Token);using(var doc=JsonDocument.Parse(clear.body)){var r=doc.RootElement;Ok(r.GetProperty("args").GetProperty("activity").ValueKind==JsonValueKind.Null,"Clear presence on exit");await peer.Write(1,JsonSerializer.SerializeToUtf8Bytes(new{cmd="SET_ACTIVITY",nonce=r.GetProperty("nonce").GetString(),data=(object?)null}),ct.Token);}
    });
+   // A failed check in the server task ends the client's wait on pingHandled with that failure.
+   _=serving.ContinueWith(t=>pingHandled.TrySetException(t.Exception!.InnerExceptions),TaskContinuationOptions.OnlyOnFaulted);
    using var client=new NamedPipeClientStream(".",pipeName,PipeDirection.InOut,PipeOptions.Asynchronous);
    await client.ConnectAsync(ct.Token);
    using(var live=new DiscordPresenceRpc(client)){

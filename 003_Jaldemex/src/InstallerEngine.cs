@@ -155,7 +155,9 @@ internal static class InstallerEngine
         {
             // Rollback runs in reverse order so the earliest backup of a path is restored last. A
             // file is touched only if it still hashes to what this install wrote; a file that
-            // differs is left as it is.
+            // differs is left as it is. A temporary copy left by a failed or cancelled write is
+            // deleted.
+            foreach (var change in changes) File.Delete(change.Target + ".setup-" + Path.GetFileName(tx));
             foreach (var change in changes.AsEnumerable().Reverse()) if (File.Exists(change.Target) && Hash(change.Target) == change.Installed) { if (change.Backup is null) File.Delete(change.Target); else File.Copy(change.Backup, change.Target, true); }
             throw;
         }

@@ -64,6 +64,9 @@ internal static class IxteRioWindowTitle
         // Captions longer than 255 characters come back truncated and so never match.
         var probe=new StringBuilder(256);GetWindowText(window,probe,probe.Capacity);
         if(!probe.ToString().Equals("Powered by MUDevs",StringComparison.OrdinalIgnoreCase)&&!probe.ToString().Equals("IXTERIO",StringComparison.OrdinalIgnoreCase))return false;
+        // A caption that already reads Title is left alone: setting it again would raise another
+        // name-change event, and the watcher would rename it again without end.
+        if(probe.ToString()==Title)return false;
         GetWindowThreadProcessId(window,out var owner);
         // The handle is only used to read the image path; it is zero when the process has exited
         // or access is denied.

@@ -91,7 +91,7 @@ internal static class LauncherUpdateTests
             "Only Windows access/sharing locks may be retried", ref checks);
         string locked = Path.Combine(root, "locked-target.exe"), waiting = locked + ".pending";
         await File.WriteAllBytesAsync(locked, old); await File.WriteAllBytesAsync(waiting, next);
-        FileStream held = new(locked, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using FileStream held = new(locked, FileMode.Open, FileAccess.Read, FileShare.Read);
         Task replace = LauncherUpdates.ReplacePending(waiting, locked, LauncherUpdates.Hash(next), TimeSpan.FromSeconds(3));
         // This is well under the 3-second budget, so the replacement must still be waiting.
         await Task.Delay(350);
