@@ -1,143 +1,126 @@
-using System.IO;
-using System.Reflection;
-using System.Text;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.Json;
-using IxteRio.Launcher;
-using Titan.Launcher;
 
 namespace Jaldemex;
 
-internal sealed class HubPreferences
+internal static class Program
 {
-    public string Selected { get; set; } = LauncherEdition.DefaultGame;
-    public bool DiscordPresenceEnabled { get; set; } = true;
-    public bool ReducedMotion { get; set; }
-    public bool PokemonMuted { get; set; }
-    public bool PokemonFullscreen { get; set; }
-    public int PokemonWidth { get; set; } = 1280;
-    public int PokemonHeight { get; set; } = 720;
-    public bool IxteRioConfigured { get; set; }
-    public bool TitanConfigured { get; set; }
-    public string LauncherLanguage { get; set; } = "en";
-    public string IxteRioRoot { get; set; } = Path.Combine(Environment.GetFolderPath(
-        Environment.SpecialFolder.LocalApplicationData), "JaldemexGames", "Games", "IxteRio");
-    public string TitanRoot { get; set; } = Installer.DefaultRoot;
-    public ClientVideoSettings IxteRioVideo { get; set; } = new(5, 1, 0, true, true);
-    public GamePreferences TitanVideo { get; set; } = new(width: 1280, height: 720, language: "POR",
-        powerLink: 0, volume: 2, timer: 4, extraWidth: 5);
-}
-internal static class HubFiles
-{
-    internal static string LegacyBase => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldemexGames");
-    /// <summary>
-    /// The test profile variable is honoured only in test mode, so a stray environment variable
-    /// cannot redirect a real profile.
-    /// </summary>
-    internal static string Base => Environment.GetEnvironmentVariable("JALDEMEX_TEST_PROFILE") is { } test && Program.TestMode
-        ? Path.GetFullPath(test) : Path.Combine(LegacyBase, LauncherEdition.ProfileDirectory);
-    internal static string Prefs { get => PortableBundle.Current?.Preferences ?? Path.Combine(Base, "preferences.json"); }
-    internal static string Resource(string suffix)
+    [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hwnd);
+    [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd,int cmd);
+    [DllImport("shell32.dll",CharSet=CharSet.Unicode)] private static extern int SetCurrentProcessExplicitAppUserModelID(string appId);
+    internal static bool TestMode;
+
+    [STAThread]
+    static void Main(string[] args)
     {
-        var assembly = Assembly.GetExecutingAssembly();
-        // Single throws unless exactly one resource ends with the suffix, so suffixes must be
-        // unique.
-        string resource = assembly.GetManifestResourceNames().Single(n => n.EndsWith(suffix, StringComparison.Ordinal));
-        using var stream = assembly.GetManifestResourceStream(resource)!;
-        using var reader = new StreamReader(stream);
-        return reader.ReadToEnd();
-    }
-    internal static readonly JsonSerializerOptions Json = new()
-    {
-        PropertyNamingPolicy = JsonNamingPolicy.CamelCase, PropertyNameCaseInsensitive = true, WriteIndented = true
-    };
-    /// <summary>
-    /// Source order: portable bundle, existing profile, then a legacy profile to migrate. Only
-    /// after those is a fresh profile seeded from other installations. Seeded values are not saved
-    /// here.
-    /// </summary>
-    internal static HubPreferences Load()
-    {
-        if (PortableBundle.Current is { } bundle) return PortableBundle.Preferences(bundle);
-        Directory.CreateDirectory(Base);
-        if (File.Exists(Prefs))
-            return LauncherEdition.Normalize(JsonSerializer.Deserialize<HubPreferences>(File.ReadAllText(Prefs), Json)
-                ?? new());
-        string legacy = Path.Combine(LegacyBase, "preferences.json");
-        // With an empty profile directory, the legacy file is the same file as Prefs, already
-        // checked above.
-        if (!Program.TestMode && LauncherEdition.ProfileDirectory.Length > 0 && File.Exists(legacy))
+        // Read-only audit: writes a JSON report and never starts the game; exit code 2 when
+        // counting fails.
+        if(args.Length==2&&args[0]=="--legend-session-limit-audit")
         {
-            var old = JsonSerializer.Deserialize<HubPreferences>(File.ReadAllText(legacy), Json) ?? new();
-            LauncherEdition.Normalize(old); Save(old); return old;
-        }
-        var created = new HubPreferences();
-        if (!LauncherEdition.Allows("ixterio")) return created;
-        // Each seeding step has its own try, so one unreadable source is logged without losing the
-        // others.
-        try
-        {
-            string ixteRio = Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.LocalApplicationData), "IXTERIO", "launcher-preferences.json");
-            if (File.Exists(ixteRio))
+            try
             {
-                using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(ixteRio));
-                // A folder is adopted only if it holds updater state, which suggests a real
-                // installation.
-                if (document.RootElement.TryGetProperty("InstallationRoot", out var root)
-                    && root.GetString() is { } selected
-                    && File.Exists(Path.Combine(selected, ".ixterio-updater", "state.json")))
-                    created.IxteRioRoot = selected;
+                // Usa a mesma contagem e a mesma validação da troca real de jogador.
+                var total=GameInstances.Count(Environment.CurrentDirectory,"ixterio");
+                bool blocked=false;
+                // Only IOException means a new launch would be blocked; any other error falls to
+                // the outer catch.
+                try{GameInstances.ValidateSlot(total,"ixterio");}
+                catch(IOException){blocked=true;}
+                File.WriteAllText(args[1],JsonSerializer.Serialize(new{readOnly=true,count=total,maximum=5,wouldBlockNewLaunch=blocked,gameStarted=false,version=LauncherEdition.Version}));
+                Environment.ExitCode=0;
             }
+            catch(Exception error)
+            {File.WriteAllText(args[1],JsonSerializer.Serialize(new{readOnly=true,identityUnavailable=true,error=error.Message,gameStarted=false}));Environment.ExitCode=2;}
+            return;
         }
-        catch (Exception exception) { Log(exception); }
-        try
+
+        if(args.Length==4&&args[0]=="--discord-presence")
         {
-            created.TitanVideo = GameSettings.Read(created.TitanRoot, new());
+            Environment.ExitCode=DiscordGamePresence.Run(args[1],args[2],args[3]).GetAwaiter().GetResult();
+            return;
         }
-        catch (Exception exception) { Log(exception); }
-        // Runs after the root may have been replaced above, so settings are read from the adopted
-        // installation.
-        try
+        if(args.Length==2&&args[0]=="--discord-presence-self-test")
         {
-            created.IxteRioVideo = new ClientSettingsStore(created.IxteRioRoot,
-                Path.Combine(Base, "SettingsBackups"), new NativeClientRegistry(), () => false).Load(false).Settings;
+            Environment.ExitCode=DiscordPresenceTests.Run(args[1]).GetAwaiter().GetResult();
+            return;
         }
-        catch (Exception exception) { Log(exception); }
-        return created;
-    }
-    internal static void Save(HubPreferences p)
-    {
-        // Writing to a temporary file and then replacing means an interrupted write never
-        // truncates the existing preferences.
-        Directory.CreateDirectory(Base); var temp = Prefs + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(p, Json)); File.Move(temp, Prefs, true);
-    }
-    internal static void Log(Exception e)
-    {
-        // Swallows its own failures because it is called from catch blocks.
-        try { Directory.CreateDirectory(Base); File.AppendAllText(Path.Combine(Base, "launcher.log"), DateTimeOffset.Now + " " + e + Environment.NewLine); }
-        catch { }
-    }
-    internal static string ExtractUi()
-    {
-        var assembly = Assembly.GetExecutingAssembly();
-        // The folder is versioned, so files bundled with a different launcher version are not
-        // mixed in. Files are overwritten on every call.
-        string root = Path.Combine(Base, "Interface", LauncherEdition.Version);
-        Directory.CreateDirectory(root);
-        foreach (string resource in assembly.GetManifestResourceNames().Where(n => n.StartsWith("ui/", StringComparison.Ordinal)))
+        if(args.Length==3&&args[0]=="--start-ixterio-caption")
         {
-            string relative = resource[3..].Replace('\\', '/');
-            string destination = Path.GetFullPath(Path.Combine(root, relative));
-            // Rejects resource names that would resolve outside the interface folder.
-            if (!destination.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                throw new IOException("Recurso inválido.");
-            Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
-            using var input = assembly.GetManifestResourceStream(resource)!;
-            using var output = File.Create(destination);
-            input.CopyTo(output);
+            ApplicationConfiguration.Initialize();
+            Application.Run(new CaptionGameLaunch(args[1],args[2]));
+            return;
         }
-        return root;
+        if(args.Length==3&&args[0]=="--apply-launcher-update")
+        {
+            Environment.ExitCode=LauncherUpdates.Apply(args[1],args[2]).GetAwaiter().GetResult();
+            return;
+        }
+        if(args.Length==3&&args[0]=="--build-launcher-blocks")
+        {Environment.ExitCode=LauncherChunkPublisher.Build(args[1],args[2]);return;}
+        if(args.Length==3&&args[0]=="--installer-test")
+        {TestMode=true;Environment.ExitCode=InstallerEngineTests.Run(args[1],args[2]).GetAwaiter().GetResult();return;}
+        if(args.Length>0&&args[0]=="--install")
+        {ApplicationConfiguration.Initialize();Environment.ExitCode=InstallerWizard.Run();return;}
+        if(args.Length==2&&args[0]=="--installer-preview")
+        {ApplicationConfiguration.Initialize();Environment.ExitCode=InstallerWizard.Preview(args[1]);return;}
+        if(args.Length==2&&args[0]=="--check-launcher-feed")
+        {
+            try
+            {
+                var events=new List<LauncherUpdateStatus>();
+                // Without a synchronization context Progress posts callbacks to the thread pool,
+                // hence the lock around the list.
+                bool available=LauncherUpdates.Prepare(new Progress<LauncherUpdateStatus>(p=>{lock(events)events.Add(p);}),default).GetAwaiter().GetResult();
+                File.WriteAllText(args[1],JsonSerializer.Serialize(new{passed=true,restarting=available,version=LauncherEdition.Version},HubFiles.Json));
+                Environment.ExitCode=0;
+            }
+            catch(Exception error)
+            {
+                File.WriteAllText(args[1],JsonSerializer.Serialize(new{passed=false,error=error.ToString()},HubFiles.Json));
+                Environment.ExitCode=1;
+            }
+            return;
+        }
+        bool exerciseLanguageOnly=args.Contains("--language-ui-test");
+        // The language UI test implies the operations mode, so it also needs a test profile and
+        // its own mutex.
+        bool exerciseOperations=(args.Contains("--lifecycle-test")||args.Contains("--settings-test"))||exerciseLanguageOnly;
+        TestMode=args.Contains("--self-test")|exerciseOperations;
+        if(args.Contains("--self-test")){Environment.ExitCode=SelfTests.Run();return;}
+        // Operation tests refuse to run without JALDEMEX_TEST_PROFILE and exit with 2.
+        if(exerciseOperations&&string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("JALDEMEX_TEST_PROFILE")))
+        {Environment.ExitCode=2;return;}
+        // The first 16 hex characters (8 bytes) of the base folder's hash give each test base its
+        // own mutex, separate from the normal launcher's.
+        string name=exerciseOperations?
+            @"Local\JaldemexGames.Test."+LauncherEdition.Id+Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(HubFiles.Base))).Substring(0,16):
+            @"Local\"+LauncherEdition.Id;
+        // The mutex is held for the whole of Main; created is false when another instance already
+        // owns the name.
+        using var mutex=new Mutex(true,name,out var created);
+        // A second concurrent test run exits with 3 instead of activating a window.
+        if(!created&&exerciseOperations){Environment.ExitCode=3;return;}
+        if(!created)
+        {
+            // A second normal instance brings the first window forward and exits, and exits as
+            // well when no window is found.
+            foreach(var process in Process.GetProcessesByName(LauncherEdition.ProcessName))using(process)
+            if(process.Id!=Environment.ProcessId&&process.MainWindowHandle!=0)
+            {ShowWindow(process.MainWindowHandle,9);SetForegroundWindow(process.MainWindowHandle);return;}
+            return;
+        }
+        // Essa identidade usa recursos do launcher (pin e agrupamento), não dos jogos registrados.
+        SetCurrentProcessExplicitAppUserModelID(LauncherEdition.Id);
+        ApplicationConfiguration.Initialize();
+        if(exerciseLanguageOnly){Environment.ExitCode=LauncherUiOnlyTests.Run();return;}
+        if(exerciseOperations){Environment.ExitCode=LifecycleTests.Run(args.Contains("--settings-test"));return;}
+        // The hub opens only if the startup dialog returns OK.
+        using(var termsGate=new LauncherStartup(null))if(termsGate.ShowDialog()!=DialogResult.OK)return;
+        // Registered before Application.Run so UI-thread exceptions are logged and shown without
+        // closing the launcher.
+        Application.ThreadException+=(_,e)=>{HubFiles.Log(e.Exception);MessageBox.Show("O launcher encontrou um problema. Seus jogos foram preservados.\n"+e.Exception.Message,"NEW GAMES");};
+        try{Application.Run(new HubWindow());}catch(Exception error){HubFiles.Log(error);MessageBox.Show(error.Message,"NEW GAMES");}
     }
 }
