@@ -321,13 +321,13 @@ public sealed class ClientUpdater : IDisposable
             (phase,done,total,path)=>{_complete=done;_files=total;Report(phase,path);}
             );}
         if(deferSelf)
-        {Report("PreparingLauncherUpdate",selfFile!.Path);var helper=await ArmHelper(target,bytes,signature,selfFile,needed,repair,cancellationToken);object? handoffFailure=null;try{cancellationToken.ThrowIfCancellationRequested();helper.Activate(cancellationToken);helper.Handoff(cancellationToken);try{Report("LauncherRestartRequired",selfFile.Path);}
+        {Report("PreparingLauncherUpdate",selfFile!.Path);var helper=await ArmHelper(target,bytes,signature,selfFile,needed,repair,cancellationToken);Exception? handoffFailure=null;try{cancellationToken.ThrowIfCancellationRequested();helper.Activate(cancellationToken);helper.Handoff(cancellationToken);try{Report("LauncherRestartRequired",selfFile.Path);}
             catch{helper.RevokeHandoff();throw;}
             return new UpdateResult(false,Paths.At(_root,target.ClientExe),target.Version);}
         catch(Exception error){handoffFailure=error;}finally{if(helper!=null)await helper.DisposeAsync();}
         // The failure is rethrown only after the helper has been disposed, with its original stack
         // kept.
-        if(handoffFailure is Exception typed)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(typed).Throw();}
+        if(handoffFailure!=null)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(handoffFailure).Throw();}
         if(repair)await Installer.VerifyAll(_root,target,cancellationToken,(done,count,path)=>{_complete=done;_files=count;Report("FinalVerification",path);});
         cancellationToken.ThrowIfCancellationRequested();
         // The signed index is written before the state commit, and old files and caches are
@@ -525,7 +525,7 @@ public sealed class ClientUpdater : IDisposable
         var volume=new DriveInfo(Path.GetPathRoot(_root)!);
         if(volume.IsReady&&volume.AvailableFreeSpace<required)throw new UpdateException("NotEnoughSpace",$"São necessários {required/1e9:F2} GB livres nesta pasta.");
         _total=needed.DistinctBy(f=>f.Sha256).Sum(f=>f.Size);int present=release.Files.Count-needed.Count;
-        var stream=UseSequentialInstall?new SequentialInstall(this,release,Paths.Hash(bytes)):null;
+        var pack=UseSequentialInstall?new SequentialInstall(this,release,Paths.Hash(bytes)):null;
         try{
         await Installer.Install(_root,release,bytes,signature,_publicKey,needed,ct,(phase,done,count,path)=>{
             _complete=present+done;Report(phase,path);},async(file,token)=>{
@@ -533,12 +533,12 @@ public sealed class ClientUpdater : IDisposable
             try{
             // The sequential pack is tried first. Download is used when the pack is unavailable or
             // the file is already cached.
-            if(stream!=null&&await stream.Prepare(file,token))return;
+            if(pack!=null&&await pack.Prepare(file,token))return;
             await Download(file,token);
             }finally{Interlocked.Decrement(ref _activeDownloads);}
         },true);
         CommittedCache.RemoveHashes(_root,needed.Select(f=>f.Sha256));
-        }finally{stream?.Dispose();}
+        }finally{pack?.Dispose();}
     }
     public static async Task<UpdateResult> OpenInstalledLaunch(string root,string publicKey,string manifestHash,
         CancellationToken ct)
@@ -596,8 +596,7 @@ public sealed class ClientUpdater : IDisposable
                     if(check.StatusCode==HttpStatusCode.OK&&check.Content.Headers.ContentLength==saved.Size&&
                        check.Content.Headers.LastModified?.ToString("R")==saved.Modified)
                     {
-                        var cached=await GetCachedReleaseAsync(saved,ct);
-                        return cached;
+                        return await GetCachedReleaseAsync(saved,ct);
                     }
                     saved=null;
                 }
@@ -613,8 +612,7 @@ public sealed class ClientUpdater : IDisposable
                 // non-OK status.
                 if(response.StatusCode==HttpStatusCode.NotModified&&saved!=null)
                 {
-                    var cached=await GetCachedReleaseAsync(saved,ct);
-                    return cached;
+                    return await GetCachedReleaseAsync(saved,ct);
                 }
                 if(response.StatusCode!=HttpStatusCode.OK)
                     throw new UpdateException("HttpStatus","Falha ao consultar atualizacao: "+(int)response.StatusCode);
@@ -794,7 +792,7 @@ public sealed class ClientUpdater : IDisposable
         // The helper is started from a path that must stay below 260 characters.
         if(runner.Length>=260)throw new UpdateException("HelperPathTooLong","Pasta muito longa para iniciar o helper Windows. Escolha uma pasta de cliente mais curta.");
         var prepared=new PreparedHelper(cancelled,activated,plannedHash,runner,ct);
-        bool handedOff=false;object? failure=null;
+        bool handedOff=false;Exception? failure=null;
         try
         {
             var start=new ProcessStartInfo(runner)
@@ -824,10 +822,9 @@ public sealed class ClientUpdater : IDisposable
                             Interlocked.Read(ref _downloaded),Interlocked.Read(ref _total),progress.FilesChecked,
                             progress.FilesTotal,progress.CurrentFile));
                 }
-                var ackPath=armed;
-                if(File.Exists(ackPath))
+                if(File.Exists(armed))
                 {
-                    var ack=Wire.Read<HelperAck>(await File.ReadAllBytesAsync(ackPath,ct));
+                    var ack=Wire.Read<HelperAck>(await File.ReadAllBytesAsync(armed,ct));
                     // The ack must match the plan hash, pid, start time and image path. A reused
                     // pid or a different process therefore cannot confirm the plan.
                     if(ack.PlanSha256!=plannedHash||ack.Pid!=started.Id||ack.StartTicks!=startTicks||
@@ -842,7 +839,7 @@ public sealed class ClientUpdater : IDisposable
         }
         catch(Exception error){failure=error;}
         finally{if(!handedOff)await prepared.DisposeAsync();}
-        if(failure is Exception typed)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(typed).Throw();
+        if(failure!=null)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         throw null!;
     }
     private sealed class PreparedHelper(string cancelled,string activated,string planHash,string image,CancellationToken ct):IAsyncDisposable

@@ -92,19 +92,19 @@ internal static class IndexRetention
     private static void CleanCore(string root, ReleaseManifest release,
         string currentHash, string key, CancellationToken ct)
     {
-        string Sh(string path) => Paths.At(root, ".ixterio-updater/" + path, true);
-        string Si(string hash) => Sh("releases/" + hash + ".json");
-        string Sj(string hash) => Sh("releases/" + hash + ".sig");
-        if (File.Exists(Sh("transaction.json"))) return; // Transaction owns recovery state.
+        string Meta(string path) => Paths.At(root, ".ixterio-updater/" + path, true);
+        string IndexFile(string hash) => Meta("releases/" + hash + ".json");
+        string SignatureFile(string hash) => Meta("releases/" + hash + ".sig");
+        if (File.Exists(Meta("transaction.json"))) return; // Transaction owns recovery state.
         // Prune only when the recorded state is exactly this release; otherwise nothing is
         // deleted.
-        using (FileStream stateFile = Open(Sh("state.json"), 16 * 1024, false))
+        using (FileStream stateFile = Open(Meta("state.json"), 16 * 1024, false))
         {
             InstalledState state = Wire.Read<InstalledState>(Bytes(stateFile));
             if (state.ManifestSha256 != currentHash || state.Sequence != release.Sequence ||
                 state.Version != release.Version) return;
         }
-        string marker = Sh("index-retention-v1.json");
+        string marker = Meta("index-retention-v1.json");
         if (File.Exists(marker))
         {
             try
@@ -119,14 +119,14 @@ internal static class IndexRetention
         }
         // The current index must verify and match the release before any other index may be
         // removed.
-        using (FileStream current = Open(Si(currentHash), 16 * 1024 * 1024, false))
-        using (FileStream currentSig = Open(Sj(currentHash), 16 * 1024, false))
+        using (FileStream current = Open(IndexFile(currentHash), 16 * 1024 * 1024, false))
+        using (FileStream currentSig = Open(SignatureFile(currentHash), 16 * 1024, false))
         {
             ReleaseManifest c = Verify(current, currentSig, currentHash, key);
             if (c.Sequence != release.Sequence || c.Version != release.Version) return;
         }
         // Taking 65 detects more than 64 entries without enumerating the whole directory.
-        string[] files = Directory.EnumerateFiles(Sh("releases"), "*.json").Take(65).ToArray();
+        string[] files = Directory.EnumerateFiles(Meta("releases"), "*.json").Take(65).ToArray();
         if (files.Length > 64) return; // Skip pruning on excessive history.
         List<Candidate> candidates = [];
         bool retryLater = false;
@@ -138,8 +138,8 @@ internal static class IndexRetention
             if (!Paths.IsHash(hash) || hash == currentHash) continue;
             try
             {
-                using FileStream manifest = Open(Si(hash), 16 * 1024 * 1024, false);
-                using FileStream signature = Open(Sj(hash), 16 * 1024, false);
+                using FileStream manifest = Open(IndexFile(hash), 16 * 1024 * 1024, false);
+                using FileStream signature = Open(SignatureFile(hash), 16 * 1024, false);
                 total = checked(total + manifest.Length + signature.Length);
                 // More than 256 MiB of history ends the run without writing the marker, so nothing
                 // is deleted.
@@ -163,13 +163,13 @@ internal static class IndexRetention
             ct.ThrowIfCancellationRequested();
             try
             {
-                using FileStream manifest = Open(Si(candidate.Hash), 16 * 1024 * 1024, true);
-                using FileStream signature = Open(Sj(candidate.Hash), 16 * 1024, true);
+                using FileStream manifest = Open(IndexFile(candidate.Hash), 16 * 1024 * 1024, true);
+                using FileStream signature = Open(SignatureFile(candidate.Hash), 16 * 1024, true);
                 // Verified again under the DELETE handle, which shares reads only, so the file
                 // marked is the file that was checked.
                 if (Verify(manifest, signature, candidate.Hash, key).Sequence != candidate.Sequence) continue;
-                Paths.CheckAncestry(Si(candidate.Hash));
-                Paths.CheckAncestry(Sj(candidate.Hash));
+                Paths.CheckAncestry(IndexFile(candidate.Hash));
+                Paths.CheckAncestry(SignatureFile(candidate.Hash));
                 // FileDispositionInfo set to true deletes the file when its handle closes at the
                 // end of this using block.
                 int tag = 1;

@@ -15,7 +15,7 @@ internal static class Installer
     {
         if (journal.Id is null) throw new UpdateException("InvalidRecovery", "Identificador de transacao ausente.");
         v2 = journal.Id.StartsWith(V2Prefix, StringComparison.Ordinal);
-        var raw = v2 ? journal.Id[3..] : journal.Id;
+        var raw = v2 ? journal.Id[V2Prefix.Length..] : journal.Id;
         // The remainder must be a 32-digit hex GUID in "N" format. The id is used to build every
         // path under transactions/, so anything else is rejected before it reaches a path.
         if (!Guid.TryParseExact(raw, "N", out _)) throw new UpdateException("InvalidRecovery", "Identificador de transacao invalido.");
@@ -157,11 +157,11 @@ internal static class Installer
                     // CreateNew fails if a stale payload for this index already exists.
                     // Flush(true) puts the bytes on disk before the cursor can advance past this
                     // entry.
-                    await using var output2 = new FileStream(output, FileMode.CreateNew, FileAccess.Write,
+                    await using var outputStream = new FileStream(output, FileMode.CreateNew, FileAccess.Write,
                         FileShare.None, 128 * 1024, FileOptions.Asynchronous);
-                    await CopyChecked(installed ?? source, output2, file.Size, file.Sha256, ct);
-                    await output2.FlushAsync(ct);
-                    output2.Flush(true);
+                    await CopyChecked(installed ?? source, outputStream, file.Size, file.Sha256, ct);
+                    await outputStream.FlushAsync(ct);
+                    outputStream.Flush(true);
                     }
                 }
                 if (!linked && compressedStorage && file.NtfsAllocationBytes.HasValue)

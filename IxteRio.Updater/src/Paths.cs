@@ -156,8 +156,7 @@ internal static class Paths {
                     // The temporary file is deleted only if it still holds the bytes written here;
                     // otherwise it is left in place. Cleanup errors are swallowed so they never
                     // mask the original outcome.
-                    var matches = HashStream(tempInput) == expected;
-                    if (matches) File.Delete(temporary);
+                    if (HashStream(tempInput) == expected) File.Delete(temporary);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateException) { }
