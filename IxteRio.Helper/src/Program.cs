@@ -21,8 +21,7 @@ class Program
             if (args.Length != 2 || args[0] != "--arm") throw new UpdateException("InvalidArguments", "Plano de selfupdate ausente.");
             var planFile = Path.GetFullPath(args[1]);
             Paths.CheckAncestry(planFile);
-            var planByteContent = await System.IO.File.ReadAllBytesAsync(planFile);
-            var plan = Wire.Read<HelperPlan>(planByteContent);
+            var plan = Wire.Read<HelperPlan>(await System.IO.File.ReadAllBytesAsync(planFile));
             // The "N" format accepts only 32 hex digits, so the Id cannot add separators or ".."
             // to the directory path built from it.
             if (!Guid.TryParseExact(plan.Id, "N", out _) )
@@ -38,7 +37,7 @@ class Program
             outcome = File("outcome.json");
             operation = new(); monitorStop = new();
             var ct = operation.Token;
-            async Task PipeMonitor()
+            async Task CancelMarkerMonitor()
             {
                 try
                 {
@@ -51,7 +50,7 @@ class Program
                 }
                 catch (OperationCanceledException) when (monitorStop.IsCancellationRequested) { }
             }
-            monitor = Task.Run(PipeMonitor);
+            monitor = Task.Run(CancelMarkerMonitor);
             // One check after starting the monitor, so a marker that already exists cancels before
             // any work instead of waiting for the first poll.
             if (System.IO.File.Exists(File("cancelled"))) operation.Cancel();
@@ -144,8 +143,8 @@ class Program
                 ct.ThrowIfCancellationRequested();
                 // If the launcher has already exited, no ack is written and nothing is installed.
                 if (parent.HasExited) return 0;
-                using var peer = Process.GetCurrentProcess();
-                Paths.WriteJson(File("armed.json"), new HelperAck(planHash, peer.Id, peer.StartTime.ToUniversalTime().Ticks));
+                using var self = Process.GetCurrentProcess();
+                Paths.WriteJson(File("armed.json"), new HelperAck(planHash, self.Id, self.StartTime.ToUniversalTime().Ticks));
                 while (!parent.HasExited) { ct.ThrowIfCancellationRequested(); await Task.Delay(100, ct); }
                 ct.ThrowIfCancellationRequested();
                 // Install only when "activated" holds exactly this plan's hash; otherwise exit 0
@@ -156,7 +155,7 @@ class Program
                 // FileShare.None keeps this lock exclusive from install through the outcome write;
                 // if another holder has it, the open throws and the generic catch records the
                 // failure.
-                using (var activate = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                using (var updateLock = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
                     ct.ThrowIfCancellationRequested();
                     // Trust root and plan are checked again under the lock, because either may
@@ -164,9 +163,9 @@ class Program
                     if (Signature.KeyHash(await System.IO.File.ReadAllTextAsync(trustFile, ct)) != plan.TrustRootSha256 ||
                         await Paths.HashFile(planFile, ct) != planHash)
                         throw new UpdateException("PlanChanged", "Plano/trustroot mudou apos preparo.");
-                    var planRaw = await System.IO.File.ReadAllBytesAsync(plan.ManifestFile, ct);
-                    var sigRaw = await System.IO.File.ReadAllBytesAsync(plan.SignatureFile, ct);
-                    Signature.Verify(planRaw, sigRaw, trustPem);
+                    var storedManifest = await System.IO.File.ReadAllBytesAsync(plan.ManifestFile, ct);
+                    var storedSignature = await System.IO.File.ReadAllBytesAsync(plan.SignatureFile, ct);
+                    Signature.Verify(storedManifest, storedSignature, trustPem);
                     await Installer.Recover(root, trustPem, ct);
                     await Installer.Install(root, release, manifestBytes, signature, trustPem, pending, ct);
                     if (plan.FullVerification)
