@@ -81,7 +81,7 @@ internal static class DiscordGamePresence
                 // If a helper already holds the mutex, nothing is started.
                 if (Mutex.TryOpenExisting(MutexName(prefs), out var existing)) { existing.Dispose(); return; }
                 string self = Environment.ProcessPath ?? throw new IOException("Launcher path unavailable");
-                string? selfHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(self))).ToLowerInvariant();
+                string selfHash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(self))).ToLowerInvariant();
                 // The helper directory is named after the launcher's own hash, so a changed
                 // launcher gets a fresh copy instead of reusing an older one.
                 string directory = Path.Combine(HubFiles.Base, "DiscordPresence", selfHash);

@@ -11,10 +11,9 @@ internal sealed record GameProcessProbe(int Id,string Name,Func<bool> HasExited,
 static class GameInstances {
  internal const int Maximum=3;
  /// <summary>
- /// ixterio allows five windows and every other game three. The Maximum constant is not used by this
- /// check.
+ /// ixterio allows five windows and every other game Maximum.
  /// </summary>
- internal static int MaximumFor(string game)=>game=="ixterio"?5:3;
+ internal static int MaximumFor(string game)=>game=="ixterio"?5:Maximum;
  /// <summary>
  /// Throws once count reaches the limit, otherwise returns count unchanged.
  /// </summary>

@@ -50,13 +50,13 @@ internal sealed class LauncherStartup : FloatingWindow
         status.SetBounds(35, 185, 430, 27);
         retry.SetBounds(165, 241, 170, 30);
         retry.FlatAppearance.BorderSize = 0;
-        var minimize = new Button { Text = "×", FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(145, 158, 178), BackColor = BackColor, TabStop = false };
-        minimize.FlatAppearance.BorderSize = 0;
-        minimize.SetBounds(459, 7, 32, 28);
-        minimize.Click += (_, _) => Close();
+        var close = new Button { Text = "×", FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(145, 158, 178), BackColor = BackColor, TabStop = false };
+        close.FlatAppearance.BorderSize = 0;
+        close.SetBounds(459, 7, 32, 28);
+        close.Click += (_, _) => Close();
         Controls.Add(status);
         Controls.Add(retry);
-        Controls.Add(minimize);
+        Controls.Add(close);
         MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) DragWindow(); };
         retry.Click += async (_, _) => await Check();
         Shown += async (_, _) => await Check();
