@@ -24,80 +24,80 @@ internal static class GameInstancesTests
         }
         // Passes the raw inventory through both counting stages, so each check asserts the count
         // the user would see.
-        int N(IEnumerable<GameProcessProbe> probes, string game = "ixterio", Func<string, string, bool>? classifier = null)
+        int Visible(IEnumerable<GameProcessProbe> probes, string game = "ixterio", Func<string, string, bool>? classifier = null)
         {
-            var test = GameInstances.CountProcesses(root, game, probes, classifier ?? IsKnown);
-            return GameInstances.VisibleCount(test.Item1, test.Item2);
+            var counted = GameInstances.CountProcesses(root, game, probes, classifier ?? IsKnown);
+            return GameInstances.VisibleCount(counted.Client, counted.Starter);
         }
         bool classified = false;
-        // Records whether it was called, so check 53 can prove an unknown (null) path never
+        // Records whether it was called, so the unknown-path check can prove an unknown (null) path never
         // reaches the classifier.
         bool Unrelated(string _, string __)
         {
             classified = true;
             return false;
         }
-        Check(N([]) == 0, "empty inventory");
-        Check(N([Pid(1)]) == 1, "protected Main consumes one slot");
-        Check(N([Pid(1, image: "")]) == 1, "empty image path conservatively counted");
-        Check(N([Pid(1, image: "  \t")]) == 1, "whitespace image path conservatively counted");
-        Check(!Blocked(N([Pid(1)])), "protected first slot allows next launch");
-        Check(N([Pid(1, "StartGame")]) == 1, "protected starter consumes one slot");
-        Check(N([Pid(1), Pid(1)]) == 1, "duplicate PID consumes one slot");
+        Check(Visible([]) == 0, "empty inventory");
+        Check(Visible([Pid(1)]) == 1, "protected Main consumes one slot");
+        Check(Visible([Pid(1, image: "")]) == 1, "empty image path conservatively counted");
+        Check(Visible([Pid(1, image: "  \t")]) == 1, "whitespace image path conservatively counted");
+        Check(!Blocked(Visible([Pid(1)])), "protected first slot allows next launch");
+        Check(Visible([Pid(1, "StartGame")]) == 1, "protected starter consumes one slot");
+        Check(Visible([Pid(1), Pid(1)]) == 1, "duplicate PID consumes one slot");
         // The same PID appears first as an exited Main, then as a live starter. Deduplicating by
         // PID must keep the live entry, so the count is 1.
-        Check(N([new(7, "main", () => true, () => null), Pid(7, "StartGame")]) == 1,
+        Check(Visible([new(7, "main", () => true, () => null), Pid(7, "StartGame")]) == 1,
             "PID reused after exited Main still counts new starter");
-        Check(N([Pid(7, image: @"C:/Other/Main.exe"), Pid(7, image: @"D:/B/Main.exe")]) == 1,
+        Check(Visible([Pid(7, image: @"C:/Other/Main.exe"), Pid(7, image: @"D:/B/Main.exe")]) == 1,
             "PID reused after unrelated image still counts new LEGEND");
-        Check(N([Pid(1), Pid(2, "StartGame")]) == 1, "starter and Main not double counted");
-        Check(N([Pid(1), Pid(2), Pid(3, "StartGame")]) == 2, "max of clients and starters");
-        Check(N([Pid(1, "unrelated")]) == 0, "unsupported process name ignored");
-        Check(N([Pid(1, image: @"C:/Other/Main.exe")]) == 0, "known unrelated MU excluded");
-        Check(N([Pid(1, image: @"C:/A/Main.exe"), Pid(2, image: @"D:/B/Main.exe")]) == 2,
+        Check(Visible([Pid(1), Pid(2, "StartGame")]) == 1, "starter and Main not double counted");
+        Check(Visible([Pid(1), Pid(2), Pid(3, "StartGame")]) == 2, "max of clients and starters");
+        Check(Visible([Pid(1, "unrelated")]) == 0, "unsupported process name ignored");
+        Check(Visible([Pid(1, image: @"C:/Other/Main.exe")]) == 0, "known unrelated MU excluded");
+        Check(Visible([Pid(1, image: @"C:/A/Main.exe"), Pid(2, image: @"D:/B/Main.exe")]) == 2,
             "official digest counts across installations");
-        Check(N([Pid(1, "StartGame", @"C:/A/StartGame.exe")]) == 1, "official starter digest");
+        Check(Visible([Pid(1, "StartGame", @"C:/A/StartGame.exe")]) == 1, "official starter digest");
         classified = false;
-        Check(N([Pid(1)], classifier: Unrelated) == 1 && !classified,
+        Check(Visible([Pid(1)], classifier: Unrelated) == 1 && !classified,
             "unknown path never treated as mismatch");
-        Check(N([new GameProcessProbe(1, "main", () => true, () => throw new Exception("Exited path must not be read"))]) == 0,
+        Check(Visible([new GameProcessProbe(1, "main", () => true, () => throw new Exception("Exited path must not be read"))]) == 0,
             "exited process skipped before read");
         // Reports alive on the first call and exited on every later call. This simulates the
         // process ending between the first liveness test and a later read. Each variant resets the
         // counter first.
         int observed = 0; bool AbruptExit() => ++observed > 1;
-        Check(N([new GameProcessProbe(1, "main", AbruptExit, () => null)]) == 0,
+        Check(Visible([new GameProcessProbe(1, "main", AbruptExit, () => null)]) == 0,
             "exit race after unreadable path skipped");
         observed = 0; bool AbruptIdentityExit() => ++observed > 1;
-        Check(N([new GameProcessProbe(1, "main", AbruptIdentityExit, () => @"C:/A/Main.exe")]) == 0,
+        Check(Visible([new GameProcessProbe(1, "main", AbruptIdentityExit, () => @"C:/A/Main.exe")]) == 0,
             "exit race after identity read skipped");
         observed = 0; bool UnauthorizedExit() => ++observed > 1;
-        Check(N([new GameProcessProbe(1, "main", UnauthorizedExit,
+        Check(Visible([new GameProcessProbe(1, "main", UnauthorizedExit,
             () => throw new Win32Exception(5))]) == 0, "exit during access error skipped");
         observed = 0; bool AbruptImageExit() => ++observed > 1;
-        Check(N([new GameProcessProbe(1, "main", AbruptImageExit,
+        Check(Visible([new GameProcessProbe(1, "main", AbruptImageExit,
             () => @"C:/A/Main.exe")], classifier: (_, __) => throw new IOException("File removed")) == 0,
             "exit during image read skipped");
         // When exit cannot be proven, unreadable paths, liveness or hashes count as running.
         // Under-counting would let a launch exceed the limit.
-        Check(N([new GameProcessProbe(1, "main", () => false,
+        Check(Visible([new GameProcessProbe(1, "main", () => false,
             () => throw new Win32Exception(5))]) == 1, "denied image read conservatively counted");
-        Check(N([new GameProcessProbe(1, "main", () => throw new Win32Exception(5), () => null)]) == 1,
+        Check(Visible([new GameProcessProbe(1, "main", () => throw new Win32Exception(5), () => null)]) == 1,
             "unknown liveness conservatively counted");
-        Check(N([Pid(1, image: @"C:/A/Main.exe")],
+        Check(Visible([Pid(1, image: @"C:/A/Main.exe")],
             classifier: (_, __) => throw new UnauthorizedAccessException()) == 1,
             "unreadable image hash conservatively counted");
-        Check(N([Pid(1, image: @"C:/A/Main.exe")],
+        Check(Visible([Pid(1, image: @"C:/A/Main.exe")],
             classifier: (_, __) => throw new FileNotFoundException()) == 1,
             "live image file race conservatively counted");
         var four = Enumerable.Range(1, 4).Select(id => Pid(id)).ToArray();
-        Check(N(four) == 4 && !Blocked(N(four)), "four protected clients allow fifth");
+        Check(Visible(four) == 4 && !Blocked(Visible(four)), "four protected clients allow fifth");
         var five = Enumerable.Range(1, 5).Select(id => Pid(id)).ToArray();
-        Check(N(five) == 5 && Blocked(N(five)), "five protected clients block sixth");
-        Check(Blocked(N([.. five, Pid(6)])), "six observed clients never allow seventh");
+        Check(Visible(five) == 5 && Blocked(Visible(five)), "five protected clients block sixth");
+        Check(Blocked(Visible([.. five, Pid(6)])), "six observed clients never allow seventh");
         // Four clients and five starters count 5, not 9. The count is the larger of clients and
         // starters, so a starter already launching still holds the fifth slot.
-        Check(N([.. four, Pid(5, "StartGame"), Pid(6, "StartGame"), Pid(7, "StartGame"),
+        Check(Visible([.. four, Pid(5, "StartGame"), Pid(6, "StartGame"), Pid(7, "StartGame"),
             Pid(8, "StartGame"), Pid(9, "StartGame")]) == 5, "five starters preserve in-flight fifth slot");
         // Only a proven exit lets file updates proceed. An unknown image or one inside this
         // installation keeps it locked.
@@ -109,10 +109,10 @@ internal static class GameInstancesTests
         Check(!InstallationUseGuard.BlocksUpdate(root,
             new NativeImageObservation(true, null, true)), "proven exit permits file updates");
         // Unlike ixterio, Titan ignores processes with unknown paths.
-        Check(N([Pid(1)], "titan") == 0, "Titan unknown path policy unchanged");
-        Check(N([Pid(1, image: Path.Combine(root, "Main.exe"))], "titan") == 1, "Titan own installation counted");
+        Check(Visible([Pid(1)], "titan") == 0, "Titan unknown path policy unchanged");
+        Check(Visible([Pid(1, image: Path.Combine(root, "Main.exe"))], "titan") == 1, "Titan own installation counted");
         // A sibling folder sharing the root as a name prefix must not count as this installation.
-        Check(N([Pid(1, image: Path.Combine(root + "-other", "Main.exe"))], "titan") == 0,
+        Check(Visible([Pid(1, image: Path.Combine(root + "-other", "Main.exe"))], "titan") == 0,
             "Titan other installation excluded");
         Check(GameInstances.MaximumFor("ixterio") == 5 && GameInstances.MaximumFor("titan") == 3,
             "per-product limits preserved");

@@ -32,10 +32,10 @@ internal static class InstallerEngineTests
         var old = System.Text.Encoding.UTF8.GetBytes("previous-version-test");
         await File.WriteAllBytesAsync(first.Executable, old);
         bool failed = false;
-        try { await InstallerEngine.Install(source, target, false, progress, CancellationToken.None, null, null, new Action<int>(copy =>
+        try { await InstallerEngine.Install(source, target, false, progress, CancellationToken.None, null, null, copy =>
         {
             if (copy == 2) throw new IOException("Injected copy failure");
-        })); }
+        }); }
         catch (IOException) { failed = true; }
         Assert(failed && File.ReadAllBytes(first.Executable).SequenceEqual(old), "Failed reinstall must restore the previous executable", ref checks);
         Assert(File.ReadAllText(Path.Combine(target, "game-do-not-touch.txt")) == "preserved", "Rollback touched another file", ref checks);

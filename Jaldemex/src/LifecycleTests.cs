@@ -22,7 +22,7 @@ internal static class LifecycleTests {
         try {
             bool openedAfterCompletion;
             using (var gate = new LauncherStartup(async (display, ct) => {
-                display.Report(new LauncherUpdateStatus("checking", "Verificandoâ€¦", 25, true));
+                display.Report(new LauncherUpdateStatus("checking", "Verificando…", 25, true));
                 await Task.Delay(200, ct); display.Report(new LauncherUpdateStatus("current", "Pronto", 100, false)); return false; }))
                 openedAfterCompletion = gate.ShowDialog() == DialogResult.OK && gate.CompletedBeforeMain;
             if(!openedAfterCompletion) throw new Exception("Main interface opened before startup completed.");
@@ -53,21 +53,21 @@ internal static class LifecycleTests {
                     // After 1200 ms the intro must show more than 0.2 of elapsed progress and
                     // still be visible.
                     introAnimated = document.RootElement.GetProperty("elapsed").GetDouble() > .2 && !document.RootElement.GetProperty("hidden").GetBoolean() && document.RootElement.GetProperty("display").GetString() != "none";
-                    if(!introAnimated) throw new Exception("A abertura nativa nÃ£o avanÃ§ou: "+introState);
-                    if(await view.ExecuteScriptAsync("document.querySelector('.skip-cinema')===null")!="true") throw new Exception("BotÃ£o de pular ainda presente.");
+                    if(!introAnimated) throw new Exception("A abertura nativa não avançou: "+introState);
+                    if(await view.ExecuteScriptAsync("document.querySelector('.skip-cinema')===null")!="true") throw new Exception("Botão de pular ainda presente.");
                     // The skip button must be gone, so this waits 7.5 seconds for the intro to
                     // hide itself.
                     await Task.Delay(7500);
                     skipWorked=await view.ExecuteScriptAsync("document.querySelector('.opening').hidden")=="true";
-                    if(!skipWorked) throw new Exception("FinalizaÃ§Ã£o da abertura falhou.");
+                    if(!skipWorked) throw new Exception("Finalização da abertura falhou.");
                     }
                     await using(var imageStream=File.Create(Path.Combine(HubFiles.Base,"launcher-final.png")))
                         await view.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,imageStream);
                     File.WriteAllText(Path.Combine(HubFiles.Base,"layout.json"),await view.ExecuteScriptAsync("JSON.stringify({version:document.querySelector('.build').textContent,buttonDisabled:document.querySelector('#game-check').disabled,primary:document.querySelector('#primary').getBoundingClientRect().toJSON(),update:document.querySelector('#game-check').getBoundingClientRect().toJSON()})"));
                     // The update button must be enabled exactly when the selected game is
                     // installed, and it must sit below #primary.
-                    if(await view.ExecuteScriptAsync("(()=>{const b=document.querySelector('#game-check'),p=document.querySelector('#primary');return !!b&&(state.games[selected].installed?!b.disabled:b.disabled)&&b.getBoundingClientRect().top>=p.getBoundingClientRect().bottom&&document.querySelector('.build').textContent.includes('1.3.15')})()")!="true")throw new Exception("Controle de atualizaÃ§Ã£o ausente, fora de posiÃ§Ã£o ou disponÃ\u00ADvel sem instalaÃ§Ã£o.");
-                    if(await view.ExecuteScriptAsync("(()=>{return !document.querySelector('#launcher-check')&&!document.querySelector('#pretitle')&&!document.querySelector('#description')&&!!document.querySelector('.brand-logo')&&!document.body.textContent.includes('BIBLIOTECA PESSOAL')})()")!="true") throw new Exception("A interface nÃ£o foi simplificada.");
+                    if(await view.ExecuteScriptAsync("(()=>{const b=document.querySelector('#game-check'),p=document.querySelector('#primary');return !!b&&(state.games[selected].installed?!b.disabled:b.disabled)&&b.getBoundingClientRect().top>=p.getBoundingClientRect().bottom&&document.querySelector('.build').textContent.includes('1.3.15')})()")!="true")throw new Exception("Controle de atualização ausente, fora de posição ou disponível sem instalação.");
+                    if(await view.ExecuteScriptAsync("(()=>{return !document.querySelector('#launcher-check')&&!document.querySelector('#pretitle')&&!document.querySelector('#description')&&!!document.querySelector('.brand-logo')&&!document.body.textContent.includes('BIBLIOTECA PESSOAL')})()")!="true") throw new Exception("A interface não foi simplificada.");
                     foreach(var size in new[] { new Size(1280,720), new Size(1024,600), new Size(800,500) }) { window.ClientSize=size;
                         await Task.Delay(250); foreach(var game in new[]{"ixterio","titan"}){await view.ExecuteScriptAsync($"choose('{game}',false);settings(true);document.querySelector('#settings-form').scrollTop=0");await Task.Delay(120);
                         // Save must lie inside the panel and the viewport, must not be covered at
